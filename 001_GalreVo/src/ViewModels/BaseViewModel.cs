@@ -39,6 +39,11 @@ namespace GalreVo.ViewModels
 
         public event PropertyChangedEventHandler PropertyChanged;
 
+        protected TRet RaiseAndSetIfChanged<TRet>(ref TRet backingField, TRet newValue, [CallerMemberName] string propertyName = null)
+        {
+            return IReactiveObjectExtensions.RaiseAndSetIfChanged(this, ref backingField, newValue, propertyName);
+        }
+
         protected void OnPropertyChanged([CallerMemberName] string propertyName = "", string value = null)
         {
             if (PropertyChanged == null) return;

@@ -1,7 +1,5 @@
 using System.IO;
-using GalreVo.Audit;
 using System;
-using GalreVo.Service;
 using GalreVo.Constants;
 using GalreVo.Models;
 

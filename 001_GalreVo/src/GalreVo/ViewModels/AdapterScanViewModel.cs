@@ -1,11 +1,8 @@
 using GalreVo.Helper;
 using GalreVo.Interface;
 using GalreVo.Models;
-using GalreVo.Resx;
-using GalreVo.Services;
 using GalreVo.Views;
 using Plugin.BluetoothLE;
-using Plugin.BluetoothLE.Server;
 using Plugin.Connectivity;
 using ReactiveUI;
 using System;

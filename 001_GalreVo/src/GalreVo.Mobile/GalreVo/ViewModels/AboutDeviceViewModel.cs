@@ -2,6 +2,7 @@ using GalreVo.Constants;
 using GalreVo.Models;
 using GalreVo.Views;
 using System;
+using System.Reactive.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Input;

@@ -1,5 +1,4 @@
 using GalreVo.Constants;
-using GalreVo.Enums;
 using GalreVo.Helper;
 using GalreVo.Models;
 using GalreVo.Views;

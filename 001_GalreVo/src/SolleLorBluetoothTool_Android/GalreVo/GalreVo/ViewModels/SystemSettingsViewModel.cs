@@ -461,7 +461,7 @@ namespace GalreVo.ViewModels
                                 {
                                     // Filter Sensitivity get response
                                     valueString = GetActualValue(strBuilder.ToString());
-                                    SystemSettingsModel.SelectedDigitalFilterSensitivity = GetEnumValue(Convert.ToInt32(valueString), SystemSettingsModel.DigitalFilterSensitivityList);
+                                    SystemSettingsModel.SelectedDigitalFilterSensitivity = GetEnumValue(Convert.ToInt32(valueString), (List<KeyValuePair<int, string>>)SystemSettingsModel.DigitalFilterSensitivityList);
                                     SystemSettingsModel.DigitalFilterSensitivity = valueString;
                                     GetFilterSensitivityComplete?.TrySetResult(true);
                                 }
@@ -469,7 +469,7 @@ namespace GalreVo.ViewModels
                                 {
                                     // Flow volume get response
                                     valueString = GetActualValue(strBuilder.ToString());
-                                    SystemSettingsModel.SelectedFlowVolumeBase = GetEnumValue(Convert.ToInt32(valueString), SystemSettingsModel.VolumeBaseUnitType);
+                                    SystemSettingsModel.SelectedFlowVolumeBase = GetEnumValue(Convert.ToInt32(valueString), (List<KeyValuePair<int, string>>)SystemSettingsModel.VolumeBaseUnitType);
                                     SystemSettingsModel.FlowVolumeBaseValue = valueString;
                                     GetFlowVolumeBaseValueComplete?.TrySetResult(true);
                                 }
@@ -477,7 +477,7 @@ namespace GalreVo.ViewModels
                                 {
                                     // Flow time get response
                                     valueString = GetActualValue(strBuilder.ToString());
-                                    SystemSettingsModel.SelectedFlowTimeBase = GetEnumValue(Convert.ToInt32(valueString), SystemSettingsModel.TimeBaseType);
+                                    SystemSettingsModel.SelectedFlowTimeBase = GetEnumValue(Convert.ToInt32(valueString), (List<KeyValuePair<int, string>>)SystemSettingsModel.TimeBaseType);
                                     SystemSettingsModel.FlowTimeBaseValue = valueString;
                                     GetFlowTimeBaseValueComplete?.TrySetResult(true);
                                 }
@@ -485,7 +485,7 @@ namespace GalreVo.ViewModels
                                 {
                                     // Max Flow Volume get response
                                     valueString = GetActualValue(strBuilder.ToString());
-                                    SystemSettingsModel.SelectedMaxFlowVolumeBase = GetEnumValue(Convert.ToInt32(valueString), SystemSettingsModel.VolumeBaseUnitType);
+                                    SystemSettingsModel.SelectedMaxFlowVolumeBase = GetEnumValue(Convert.ToInt32(valueString), (List<KeyValuePair<int, string>>)SystemSettingsModel.VolumeBaseUnitType);
                                     SystemSettingsModel.MaxFlowVolumeBaseValue = valueString;
                                     SystemSettingsModel.MaxFlowRateLabelText = "Max Flow Rate (" + DataConversionHelper.GetVolumeBaseUnit(SystemSettingsModel.MaxFlowVolumeBaseValue)
                                            + "/" + DataConversionHelper.GetTimeBaseUnit(SystemSettingsModel.MaxFlowTimeBaseValue) + ")";
@@ -495,7 +495,7 @@ namespace GalreVo.ViewModels
                                 {
                                     // Max Flow Time get response
                                     valueString = GetActualValue(strBuilder.ToString());
-                                    SystemSettingsModel.SelectedMaxFlowTimeBase = GetEnumValue(Convert.ToInt32(valueString), SystemSettingsModel.TimeBaseType);
+                                    SystemSettingsModel.SelectedMaxFlowTimeBase = GetEnumValue(Convert.ToInt32(valueString), (List<KeyValuePair<int, string>>)SystemSettingsModel.TimeBaseType);
                                     SystemSettingsModel.MaxFlowTimeBaseValue = valueString;
                                     SystemSettingsModel.MaxFlowRateLabelText = "Max Flow Rate (" + DataConversionHelper.GetVolumeBaseUnit(SystemSettingsModel.MaxFlowVolumeBaseValue)
                                             + "/" + DataConversionHelper.GetTimeBaseUnit(SystemSettingsModel.MaxFlowTimeBaseValue) + ")";
@@ -513,7 +513,7 @@ namespace GalreVo.ViewModels
                                 {
                                     // Total Volume Base get response
                                     valueString = GetActualValue(strBuilder.ToString());
-                                    SystemSettingsModel.SelectedTotalVolumeBase = GetEnumValue(Convert.ToInt32(valueString), SystemSettingsModel.VolumeBaseUnitType);
+                                    SystemSettingsModel.SelectedTotalVolumeBase = GetEnumValue(Convert.ToInt32(valueString), (List<KeyValuePair<int, string>>)SystemSettingsModel.VolumeBaseUnitType);
                                     SystemSettingsModel.TotalVolumeBaseValue = valueString;
                                     GetTotalVolumeBaseValueComplete?.TrySetResult(true);
                                 }

@@ -2,7 +2,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using GalreVo.Models;
 using GalreVo.ViewModels;
-using GalreVo.Helpers;
 using ReactiveUI;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
