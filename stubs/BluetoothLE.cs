@@ -97,7 +97,10 @@ namespace Plugin.BluetoothLE
 
     public static class CrossBleAdapter
     {
-        public static IAdapter Current { get; } = new Adapter();
+        public static IAdapter Current { get; private set; } = new Adapter();
+
+        /// <summary>A new radio, powered on, as after the phone restarts; for tests.</summary>
+        public static void Reset() => Current = new Adapter();
 
         /// <summary>The devices that the radio can reach: one FAC and one RT50 meter by default.</summary>
         public static List<FlowMeter> InRange { get; } = new List<FlowMeter> { new FlowMeter("FAC"), new FlowMeter("RT50") };
@@ -114,7 +117,8 @@ namespace Plugin.BluetoothLE
 
             public bool CanControlAdapterState() => true;
 
-            public void SetAdapterState(bool enable) => status.OnNext(enable ? AdapterStatus.PoweredOn : AdapterStatus.PoweredOff);
+            // The radio takes a moment to switch, and reports the new state once it has.
+            public void SetAdapterState(bool enable) => Task.Delay(50).ContinueWith(_ => status.OnNext(enable ? AdapterStatus.PoweredOn : AdapterStatus.PoweredOff));
 
             public IObservable<IScanResult> Scan() =>
                 Observable.Interval(TimeSpan.FromMilliseconds(300))

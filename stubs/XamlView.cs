@@ -175,7 +175,7 @@ namespace Xamarin.Forms
             if (parameter != null)
             {
                 var target = Resolve(new Binding(parameter));
-                if (target.Member != null) value = target.Value;
+                if (target.Found) value = target.Value;
             }
             if (command.CanExecute(value)) command.Execute(value);
             return null;
@@ -193,7 +193,7 @@ namespace Xamarin.Forms
             var items = control == null ? null : Resolve(Binding.Parse((string)control.Element.Attribute("ItemsSource")) ?? new Binding("-")).Value as IEnumerable;
             var path2 = Resolve(new Binding(text));
             if (items != null && int.TryParse(text, out var index)) value = items.Cast<object>().ElementAtOrDefault(index);
-            else if (path2.Member != null) value = path2.Value;
+            else if (path2.Found && text != ".") value = path2.Value;
             else if (type == typeof(string)) value = text;
             else
             {
@@ -238,7 +238,7 @@ namespace Xamarin.Forms
 
         private static Target Resolve(object source, string path)
         {
-            var target = new Target { Value = source };
+            var target = new Target { Value = source, Found = true };
             if (path == "." || path == "-") return path == "." ? target : new Target();
             foreach (var part in path.Split('.'))
             {
@@ -261,12 +261,13 @@ namespace Xamarin.Forms
                     Owner = owner,
                     Member = member,
                     Value = member is PropertyInfo property ? property.GetValue(owner) : ((FieldInfo)member).GetValue(owner),
+                    Found = true,
                 };
                 foreach (var i in indexes)
                 {
                     var item = (target.Value as IEnumerable)?.Cast<object>().ElementAtOrDefault(i);
                     if (item == null) return new Target();
-                    target = new Target { Value = item };
+                    target = new Target { Value = item, Found = true };
                 }
             }
             return target;
@@ -290,6 +291,7 @@ namespace Xamarin.Forms
             public object Owner;
             public MemberInfo Member;
             public object Value;
+            public bool Found;
         }
 
         private sealed class Behavior

@@ -5,6 +5,7 @@ using System.Threading;
 using Acr.UserDialogs;
 using GalreVo;
 using GalreVo.Console;
+using GalreVo.ViewModels;
 using Plugin.BluetoothLE;
 using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
@@ -25,7 +26,7 @@ namespace GalreVo.Tests
             Alert alert;
             while ((alert = ConsoleRenderer.NextAlert(0)) != null) alert.Answer(false);
             while (PopupNavigation.Instance.PopupStack.Count > 0) PopupNavigation.Instance.PopAsync();
-            CrossBleAdapter.Current.SetAdapterState(true);
+            CrossBleAdapter.Reset();
             lock (CrossBleAdapter.InRange)
             {
                 CrossBleAdapter.InRange.Clear();
@@ -42,6 +43,36 @@ namespace GalreVo.Tests
         protected static FlowMeter Meter(string type) => CrossBleAdapter.InRange.First(m => m.Type == type);
 
         /// <summary>Waits for the alert on top of the screen and checks its title.</summary>
+        /// <summary>Opens the scan page, connects to the meter of that type and waits for its data page.</summary>
+        protected DeviceDataViewModel Connect(string type)
+        {
+            var main = (AdapterScanViewModel)Navigation.NavigationStack[0].BindingContext;
+            main.ScanToggle.Execute(null);
+            var scan = (DeviceScanViewModel)Navigation.NavigationStack[1].BindingContext;
+            ScanResultViewModel device = null;
+            Eventually(() => (device = scan.Devices.ToList().FirstOrDefault(d => d.DeviceType == type)) != null);
+            scan.SelectDevice.Execute(device);
+            Eventually(() => Navigation.NavigationStack.Count == 3);
+            return (DeviceDataViewModel)Navigation.NavigationStack[2].BindingContext;
+        }
+
+        /// <summary>Opens the menu over the top page and taps one of its entries.</summary>
+        protected ConfigurationViewModel Menu(System.Windows.Input.ICommand tapCommand, string entry = null)
+        {
+            tapCommand.Execute(null);
+            Eventually(() => PopupNavigation.Instance.PopupStack.Count == 1);
+            var menu = (ConfigurationViewModel)PopupNavigation.Instance.PopupStack[0].BindingContext;
+            if (entry != null) menu.TapCommandExpandConfigurationSetting.Execute(entry);
+            return menu;
+        }
+
+        /// <summary>The view model of the modal page on top, once it is there.</summary>
+        protected T Modal<T>()
+        {
+            Eventually(() => Navigation.ModalStack.Count == 1 && Navigation.ModalStack[0].BindingContext is T);
+            return (T)Navigation.ModalStack[0].BindingContext;
+        }
+
         protected static Alert AlertTitled(string title)
         {
             var alert = ConsoleRenderer.NextAlert();
