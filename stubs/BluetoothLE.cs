@@ -195,10 +195,13 @@ namespace Plugin.BluetoothLE
         /// <summary>Bytes written to RX reach the meter; its replies go back over the air as TX notifications.</summary>
         private void Receive(byte[] data)
         {
-            foreach (var reply in meter.Receive(data))
+            lock (air)
             {
-                if (!tx.IsNotifying) continue;
-                for (var i = 0; i < reply.Length; i += 20) air.Add(reply.Skip(i).Take(20).ToArray());
+                foreach (var reply in meter.Receive(data))
+                {
+                    if (!tx.IsNotifying) continue;
+                    for (var i = 0; i < reply.Length; i += 20) air.Add(reply.Skip(i).Take(20).ToArray());
+                }
             }
         }
 

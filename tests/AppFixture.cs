@@ -19,6 +19,9 @@ namespace GalreVo.Tests
     public abstract class AppTest
     {
         protected readonly StringWriter Screen = new StringWriter();
+        private static StringWriter current;
+
+        private static string ScreenText => current?.ToString();
         protected readonly App App;
 
         protected AppTest()
@@ -34,7 +37,7 @@ namespace GalreVo.Tests
                 CrossBleAdapter.InRange.Add(new FlowMeter("RT50"));
             }
             lock (UserDialogs.Shown) UserDialogs.Shown.Clear();
-            ConsoleRenderer.Out = TextWriter.Synchronized(Screen);
+            ConsoleRenderer.Out = TextWriter.Synchronized(current = Screen);
             App = Program.Start();
         }
 
@@ -85,7 +88,7 @@ namespace GalreVo.Tests
         {
             for (var waited = 0; !condition(); waited += 20)
             {
-                Assert.True(waited < timeoutMilliseconds, "timed out");
+                Assert.True(waited < timeoutMilliseconds, "timed out; the screen showed:\n" + ScreenText);
                 Thread.Sleep(20);
             }
         }
