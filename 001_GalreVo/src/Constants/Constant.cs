@@ -111,5 +111,9 @@ namespace GalreVo.Constants
         public const string COMMAND_POWER_SOURCE_GET = "$get,210\r\n";
         public const string COMMAND_RESET_DEVICE_SET = "$set,254,1\r\n";
         public const string COMMAND_DEVICE_LOG_GET = "$getlog,{0}\r\n";
+        public const string COMMAND_LINEARIZER_ENABLED_GET = "$get,120\r\n";
+        public const string COMMAND_LINEARIZER_ENABLED_SET = "$set,120,{0}\r\n";
+        public const string COMMAND_LINEARIZER_ROW_GET = "$getlt,{0}\r\n";
+        public const string COMMAND_LINEARIZER_ROW_SET = "$setlt,{0},{1},{2}\r\n";
     }
 }
