@@ -37,6 +37,7 @@ namespace GalreVo.Tests
                 CrossBleAdapter.InRange.Add(new FlowMeter("RT50"));
             }
             lock (UserDialogs.Shown) UserDialogs.Shown.Clear();
+            Plugin.Connectivity.CrossConnectivity.Current.IsConnected = true;
             ConsoleRenderer.Out = TextWriter.Synchronized(current = Screen);
             App = Program.Start();
         }

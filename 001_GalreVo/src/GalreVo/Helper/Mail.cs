@@ -18,12 +18,12 @@ namespace GalreVo.Helper
                 mail.From = new MailAddress("device.contact@mail.example");
                 
                 SmtpClient SmtpServer = new SmtpClient();
-                SmtpServer.Port = 587;
+                SmtpServer.Port = int.TryParse(Environment.GetEnvironmentVariable("SMTP_PORT"), out int port) ? port : 587;
                 SmtpServer.EnableSsl = true;
                 SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;
                 SmtpServer.UseDefaultCredentials = false;
                 SmtpServer.Credentials = new System.Net.NetworkCredential("device.contact@mail.example", "SMTP_PASSWORD_PLACEHOLDER");
-                SmtpServer.Host = "smtp.gmail.com";
+                SmtpServer.Host = Environment.GetEnvironmentVariable("SMTP_HOST") ?? "smtp.gmail.com";
                 
                 mail.To.Add(new MailAddress("device.contact@mail.example"));
                 mail.IsBodyHtml = true;
