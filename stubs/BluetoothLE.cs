@@ -207,7 +207,12 @@ namespace Plugin.BluetoothLE
 
         private void Deliver()
         {
-            foreach (var chunk in air.GetConsumingEnumerable()) tx.Notify(chunk);
+            // Each notification waits for the next connection event, a few milliseconds apart.
+            foreach (var chunk in air.GetConsumingEnumerable())
+            {
+                Thread.Sleep(5);
+                tx.Notify(chunk);
+            }
         }
 
         private sealed class Characteristic : IGattCharacteristic

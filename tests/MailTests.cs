@@ -74,7 +74,9 @@ namespace GalreVo.Tests
             finally
             {
                 server.Kill();
+#pragma warning disable SYSLIB0014
                 ServicePointManager.ServerCertificateValidationCallback = null;
+#pragma warning restore SYSLIB0014
             }
         }
 
