@@ -190,10 +190,11 @@ namespace Xamarin.Forms
             if (target.Member == null) return "no field " + path;
             var type = target.Member is PropertyInfo p ? p.PropertyType : ((FieldInfo)target.Member).FieldType;
             object value;
-            var items = control == null ? null : Resolve(Binding.Parse((string)control.Element.Attribute("ItemsSource")) ?? new Binding("-")).Value as IEnumerable;
-            var path2 = Resolve(new Binding(text));
+            var itemsSource = control == null ? null : Binding.Parse((string)control.Element.Attribute("ItemsSource"));
+            var items = itemsSource == null ? null : Resolve(itemsSource).Value as IEnumerable;
+            var typedPath = Resolve(new Binding(text));
             if (items != null && int.TryParse(text, out var index)) value = items.Cast<object>().ElementAtOrDefault(index);
-            else if (path2.Found && text != ".") value = path2.Value;
+            else if (typedPath.Found && text != ".") value = typedPath.Value;
             else if (type == typeof(string)) value = text;
             else
             {
@@ -239,7 +240,7 @@ namespace Xamarin.Forms
         private static Target Resolve(object source, string path)
         {
             var target = new Target { Value = source, Found = true };
-            if (path == "." || path == "-") return path == "." ? target : new Target();
+            if (path == ".") return target;
             foreach (var part in path.Split('.'))
             {
                 var name = part;
