@@ -38,6 +38,7 @@ namespace Plugin.BluetoothLE
 
     public interface IAdvertisementData
     {
+        string LocalName { get; }
         byte[] ManufacturerData { get; }
     }
 
@@ -132,12 +133,14 @@ namespace Plugin.BluetoothLE
             public ScanResult(IDevice device, byte[] manufacturerData)
             {
                 Device = device;
+                LocalName = device.Name;
                 ManufacturerData = manufacturerData;
             }
 
             public IDevice Device { get; }
             public int Rssi => -60;
             public IAdvertisementData AdvertisementData => this;
+            public string LocalName { get; }
             public byte[] ManufacturerData { get; }
         }
     }

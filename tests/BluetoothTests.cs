@@ -1,6 +1,9 @@
+using System;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using GalreVo.Console;
+using GalreVo.Models;
 using GalreVo.ViewModels;
 using GalreVo.Views;
 using Plugin.BluetoothLE;
@@ -208,6 +211,56 @@ namespace GalreVo.Tests
 
             Eventually(() => CloseApplication.Closed);
             Assert.Equal(ConnectionStatus.Disconnected, device.Status);
+        }
+
+        /// <summary>Connects to the FAC, then loses the link; the app goes back to the scan page.</summary>
+        private ScanResultViewModel LoseLink()
+        {
+            Connect("FAC");
+            var scanned = DeviceDataViewModel.ScanResultViewModelData;
+            // The link drops on the radio's side, not on the screen's.
+            Task.Run(scanned.Device.CancelConnection).Wait();
+            Eventually(() => Navigation.NavigationStack.Count == 2 && scanned.StatusSubscription == null);
+            return scanned;
+        }
+
+        [Fact]
+        public void PagesReadOverALostLinkSayItFailedAndStayUsable()
+        {
+            var scanned = LoseLink();
+
+            foreach (var (open, message) in new (Func<Page>, string)[]
+            {
+                (() => new AboutDevicePage(new DeviceDetailsModel(), scanned), "Failed to Read Device Information."),
+                (() => new OutputCalibrationPage(new CalibrationModel(), scanned), "Failed to Read Output Settings."),
+                (() => new SystemSettingsPage(new SystemSettingsModel(), scanned), "Failed to Read System Settings."),
+                (() => new DeviceLogPage(new DeviceLogModel(), scanned), "Failed to Read Device Log."),
+            })
+            {
+                dynamic page = open().BindingContext;
+                var alert = AlertTitled("Error");
+                Assert.Equal(message, alert.Message);
+                alert.Answer(false);
+                Assert.True(page.IsPageEnable);
+                Assert.False(page.IsReadingData);
+            }
+        }
+
+        [Fact]
+        public void LiveDataAndDiagnosticsPollAgainOnceALostLinkIsBack()
+        {
+            var scanned = LoseLink();
+            var dataPage = new DeviceDataPage(scanned);
+            Task.Run(() => Navigation.PushAsync(dataPage, false)).Wait();
+            var diagnostics = (DiagnosticsViewModel)new DiagnosticsPage(new DiagnosticsModel(), scanned).BindingContext;
+            Thread.Sleep(300);
+
+            scanned.Device.Connect();
+
+            var data = (DeviceDataViewModel)dataPage.BindingContext;
+            Eventually(() => data.DeviceModel.FlowRate == "75.00" && !data.IsReadingData);
+            Eventually(() => diagnostics.DiagnosticsModel.RawFrequency == "125.0" && diagnostics.IsPageEnable);
+            Navigation.PopAsync(false);
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Threading;
 using GalreVo.ViewModels;
 using Plugin.Clipboard;
 using Xunit;
@@ -55,6 +56,20 @@ namespace GalreVo.Tests
             rtc.SetContractTimeEnabledCommand.Execute(null);
             Eventually(() => Toasted("Contract Time has been enabled."));
             Assert.Equal("1", Meter("RT50")[190]);
+        }
+
+        [Fact]
+        public void RtcDateRollingOverToAShorterMonthShowsOnceItsDayArrives()
+        {
+            var rtc = OpenRtc(Connect("RT50"));
+            Meter("RT50").Answers = false;
+            Thread.Sleep(200);
+
+            rtc.Value = "$got,180,2031\r$got,181,1\r$got,182,31\r";
+            Assert.Equal("January 31, 2031", rtc.RTCDateTimeSettingsModel.CurrentDate);
+            rtc.Value = "$got,181,2\r";
+            rtc.Value = "$got,182,1\r";
+            Assert.Equal("February 01, 2031", rtc.RTCDateTimeSettingsModel.CurrentDate);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using GalreVo.ViewModels;
 using Xamarin.Forms;
@@ -75,6 +76,29 @@ namespace GalreVo.Tests
             settings.OutputSettingsModel.ForcedOutputChannelB = "";
             settings.ForcedOutputBUnfocused.Execute(null);
             Assert.Equal("12.00", settings.OutputSettingsModel.ForcedOutputChannelB);
+        }
+
+        [Fact]
+        public void ForcedOutputIsWrittenWithADotOnAPhoneThatWritesDecimalCommas()
+        {
+            var settings = OpenOutputSettings(Connect("FAC"));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                settings.ChannelAToggle = true;
+                settings.ChannelAForcedOutputToggle.Execute(null);
+                settings.OutputSettingsModel.ForcedOutputChannelA = "7.5";
+                settings.ForcedOutputAUnfocused.Execute(null);
+                Assert.Equal("7.50", settings.OutputSettingsModel.ForcedOutputChannelA);
+                settings.OutputSettingsSetCommand.Execute(null);
+
+                Eventually(() => Meter("FAC")[41] == "7.50" && Toasted("Output Settings have been saved."));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

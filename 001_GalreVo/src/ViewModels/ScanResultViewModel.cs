@@ -61,7 +61,7 @@ namespace GalreVo.ViewModels
             Device = result.Device;
             Uuid = result.Device.Uuid;
             Name = result.Device.Name;
-            LocalName = result.Device.Name;
+            LocalName = result.AdvertisementData.LocalName ?? result.Device.Name;
             MacAddress = result.Device.NativeDevice?.ToString();
             return true;
         }

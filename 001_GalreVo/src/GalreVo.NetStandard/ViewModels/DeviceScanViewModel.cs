@@ -309,7 +309,7 @@ namespace GalreVo.ViewModels
                 item.Device.CancelConnection();
             }
             
-            this.Devices.Clear();
+            Device.BeginInvokeOnMainThread(() => this.Devices.Clear());
             this.IsScanning = true;
 
             if (this.ScanSubscription == null)
@@ -353,14 +353,17 @@ namespace GalreVo.ViewModels
             }
 
             //Show No Devices Found
-            if (this.Devices.Count == 0)
+            Device.BeginInvokeOnMainThread(() =>
             {
-                this.Devices.Clear();
-                this.Devices.Add(new ScanResultViewModel
+                if (this.Devices.Count == 0)
                 {
-                    Name = "No Devices Found",
-                });
-            }
+                    this.Devices.Clear();
+                    this.Devices.Add(new ScanResultViewModel
+                    {
+                        Name = "No Devices Found",
+                    });
+                }
+            });
         }
 
         private void CheckDeviceConnected(ScanResultViewModel scanResultViewModel)
@@ -476,7 +479,7 @@ namespace GalreVo.ViewModels
         {
             bool isDevice = false;
             bool isPowerSource = false;
-            IDisposable UpdateValueSubscription = ScanResultDevice.CharacteristicTX.WhenNotificationReceived()
+            IDisposable UpdateValueSubscription = ScanResultDevice.CharacteristicTX?.WhenNotificationReceived()
                 .Subscribe(x => this.SetReadValue(x, true), ex => { UserDialogs.Instance.Alert(ex.ToString()); });
 
             try

@@ -14,10 +14,10 @@ namespace GalreVo.Helper
             bool isSuccess = false;
             try
             {
-                MailMessage mail = new MailMessage();
+                using MailMessage mail = new MailMessage();
                 mail.From = new MailAddress("device.contact@mail.example");
                 
-                SmtpClient SmtpServer = new SmtpClient();
+                using SmtpClient SmtpServer = new SmtpClient();
                 SmtpServer.Port = int.TryParse(Environment.GetEnvironmentVariable("SMTP_PORT"), out int port) ? port : 587;
                 SmtpServer.EnableSsl = true;
                 SmtpServer.DeliveryMethod = SmtpDeliveryMethod.Network;

@@ -237,6 +237,8 @@ namespace GalreVo.ViewModels
 
         private async Task ExecuteSendMailCommand()
         {
+            if (IsBusy) return;
+
             try
             {
                 if (!CrossConnectivity.Current.IsConnected)
@@ -255,29 +257,27 @@ namespace GalreVo.ViewModels
 
                 if (!ValidateControls(contactInfo)) return;
 
-                if (IsBusy) return;
-
                 IsBusy = true;
 
                 IsSendingMailInprogress = true;
 
-                await Task.Run(() => {
-                    if (!Mail.SendMail(contactInfo))
-                    {
-                        UserDialogs.Instance.Toast("Failed");
-                    }
-                    else
-                    {
-                        ResetSendEmailFieldsData();
-                        UserDialogs.Instance.Toast("Success");
-                        contactInfo = new ContactInfoModel();
-                    }
-                    IsBusy = false;
-                    IsSendingMailInprogress = false;
-                });
+                if (!await Task.Run(() => Mail.SendMail(contactInfo)))
+                {
+                    UserDialogs.Instance.Toast("Failed");
+                }
+                else
+                {
+                    ResetSendEmailFieldsData();
+                    UserDialogs.Instance.Toast("Success");
+                    contactInfo = new ContactInfoModel();
+                }
+                IsBusy = false;
+                IsSendingMailInprogress = false;
             }
             catch (Exception ex)
             {
+                ExceptionHelper.GenerateLog("ExecuteSendMailCommand  - " + ex.ToString(), "Error");
+                UserDialogs.Instance.Toast("Failed");
                 IsSendingMailInprogress = false;
                 IsBusy = false;
             }

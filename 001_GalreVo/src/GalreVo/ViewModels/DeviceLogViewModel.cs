@@ -279,6 +279,10 @@ namespace GalreVo.ViewModels
             catch (Exception ex)
             {
                 ExceptionHelper.GenerateLog("GetDeviceLog  - " + ex.ToString(), "Error");
+                IsReadingData = false;
+                IsPageEnable = true;
+                PageBackgroundOpacity = 1;
+                DisplayPopupMessage("Error", "Failed to Read Device Log.", "Close");
             }
         }
 

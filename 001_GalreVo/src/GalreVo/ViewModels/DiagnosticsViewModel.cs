@@ -246,25 +246,32 @@ namespace GalreVo.ViewModels
                 IsReadingData = true;
                 while (TXNotificationSubscription != null)
                 {
-                    if (DiagnosticsModel.IsDataPolling)
+                    try
                     {
-                        if (!CharacteristicTX.IsNotifying)
-                            await CharacteristicTX.EnableNotifications().GetAwaiter();
-
-                        if (CharacteristicRX.CanWriteWithResponse() && CharacteristicTX.CanNotify())
+                        if (DiagnosticsModel.IsDataPolling)
                         {
-                            bool isSendComplete = await DeviceHelper.GattTask(GetDiagnosticsData());
-                            if (isSendComplete)
+                            if (!CharacteristicTX.IsNotifying)
+                                await CharacteristicTX.EnableNotifications().GetAwaiter();
+
+                            if (CharacteristicRX.CanWriteWithResponse() && CharacteristicTX.CanNotify())
                             {
+                                bool isSendComplete = await DeviceHelper.GattTask(GetDiagnosticsData());
+                                if (isSendComplete)
+                                {
 
-                                await DeviceHelper.GattTask(GetDiagnosticsDataComplete.Task);
+                                    await DeviceHelper.GattTask(GetDiagnosticsDataComplete.Task);
 
 
+                                }
+                                IsReadingData = false;
+                                IsPageEnable = true;
+                                PageBackgroundOpacity = 1;
                             }
-                            IsReadingData = false;
-                            IsPageEnable = true;
-                            PageBackgroundOpacity = 1;
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        ExceptionHelper.GenerateLog($"GetDeviceDiagnosticsData  - {ex.ToString()}", "Error");
                     }
 
                     await Task.Delay(TimeSpan.FromMilliseconds(1000));

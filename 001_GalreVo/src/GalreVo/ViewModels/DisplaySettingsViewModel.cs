@@ -524,6 +524,7 @@ namespace GalreVo.ViewModels
             catch (Exception ex)
             {
                 ExceptionHelper.GenerateLog("SetDisplaySettingData  - " + ex.ToString(), "Error");
+                DisplayPopupMessage("Error", "Failed to Save Display Settings.", "Close");
             }
 
             IsWritingData = false;

@@ -270,9 +270,10 @@ namespace GalreVo.Models
         private string GetDate()
         {
             string selectedDate = string.Empty;
-            if (CurrentDay != null && CurrentMonth != null && CurrentYear != null)
+            if (CurrentDay != null && CurrentMonth != null && CurrentYear != null
+                && DateTime.TryParse(CurrentMonth + "/" + CurrentDay + "/" + CurrentYear, cultureinfo, DateTimeStyles.None, out DateTime date))
             {
-                selectedDate = Convert.ToDateTime(CurrentMonth + "/" + CurrentDay + "/" + CurrentYear, cultureinfo).ToString("MMMM dd, yyyy");
+                selectedDate = date.ToString("MMMM dd, yyyy");
             }
             return selectedDate;
         }

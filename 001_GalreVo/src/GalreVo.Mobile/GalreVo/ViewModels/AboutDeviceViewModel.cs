@@ -235,6 +235,10 @@ namespace GalreVo.ViewModels
             catch (Exception ex)
             {
                 Helper.ExceptionHelper.GenerateLog("GetDeviceAboutData  - " + ex.ToString(), "Error");
+                IsReadingData = false;
+                IsPageEnable = true;
+                PageBackgroundOpacity = 1;
+                Device.BeginInvokeOnMainThread(async () => await Application.Current.MainPage.DisplayAlert("Error", "Failed to Read Device Information.", "Close"));
             }
             return false;
         }

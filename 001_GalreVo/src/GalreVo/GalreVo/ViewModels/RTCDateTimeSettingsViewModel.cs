@@ -203,13 +203,13 @@ namespace GalreVo.ViewModels
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.ContractMinute = getData;
-                                    GetContractTimeHourComplete?.TrySetResult(true);
+                                    GetContractTimeMinuteComplete?.TrySetResult(true);
                                 }
                                 else if (address == Convert.ToString((int)Constant.SET_TIME_HOUR_COUNTER))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.ContractHour = getData;
-                                    GetContractTimeMinuteComplete?.TrySetResult(true);
+                                    GetContractTimeHourComplete?.TrySetResult(true);
                                 }
                                 else if (address == Convert.ToString((int)Constant.SET_CURRENT_DATE_YEAR))
                                 {
@@ -696,34 +696,41 @@ namespace GalreVo.ViewModels
                 bool runOne = true;
                 while (TXNotificationSubscription != null)
                 {
-                    if (RTCDateTimeSettingsModel.IsDataPolling == true)
+                    try
                     {
-                        if (CharacteristicTX.IsNotifying == false)
-                            await CharacteristicTX.EnableNotifications(false);
-
-                        if (CharacteristicRX.CanWriteWithResponse() && CharacteristicTX.CanNotify())
+                        if (RTCDateTimeSettingsModel.IsDataPolling == true)
                         {
-                            if (await DeviceHelper.GattTask(GetCurrentYear()) &&
-                                await DeviceHelper.GattTask(GetCurrentMonth()) &&
-                                await DeviceHelper.GattTask(GetCurrentDay()) &&
-                                await DeviceHelper.GattTask(GetCurrentHour()) &&
-                                await DeviceHelper.GattTask(GetCurrentMinute()) &&
-                                await DeviceHelper.GattTask(GetCurrentSecond()) &&
+                            if (CharacteristicTX.IsNotifying == false)
+                                await CharacteristicTX.EnableNotifications(false);
 
-                                await DeviceHelper.GattTask(GetCurrentYearComplete.Task) &&
-                                await DeviceHelper.GattTask(GetCurrentMonthComplete.Task) &&
-                                await DeviceHelper.GattTask(GetCurrentDayComplete.Task) &&
-                                await DeviceHelper.GattTask(GetCurrentHourComplete.Task) &&
-                                await DeviceHelper.GattTask(GetCurrentMinuteComplete.Task) &&
-                                await DeviceHelper.GattTask(GetCurrentSecondComplete.Task) && runOne)
+                            if (CharacteristicRX.CanWriteWithResponse() && CharacteristicTX.CanNotify())
                             {
-                                RTCDateTimeSettingsModel.SelectedCurrentDate = Convert.ToDateTime(RTCDateTimeSettingsModel.CurrentMonth + "/" + RTCDateTimeSettingsModel.CurrentDay + "/" + RTCDateTimeSettingsModel.CurrentYear, cultureinfo);
-                                RTCDateTimeSettingsModel.IsRTCDateChanged = false;
-                                RTCDateTimeSettingsModel.SelectedCurrentTime = new TimeSpan(Convert.ToInt32(RTCDateTimeSettingsModel.CurrentHour), Convert.ToInt32(RTCDateTimeSettingsModel.CurrentMinute), 0);
-                                RTCDateTimeSettingsModel.IsRTCTimeChanged = false;
-                                runOne = false;
+                                if (await DeviceHelper.GattTask(GetCurrentYear()) &&
+                                    await DeviceHelper.GattTask(GetCurrentMonth()) &&
+                                    await DeviceHelper.GattTask(GetCurrentDay()) &&
+                                    await DeviceHelper.GattTask(GetCurrentHour()) &&
+                                    await DeviceHelper.GattTask(GetCurrentMinute()) &&
+                                    await DeviceHelper.GattTask(GetCurrentSecond()) &&
+
+                                    await DeviceHelper.GattTask(GetCurrentYearComplete.Task) &&
+                                    await DeviceHelper.GattTask(GetCurrentMonthComplete.Task) &&
+                                    await DeviceHelper.GattTask(GetCurrentDayComplete.Task) &&
+                                    await DeviceHelper.GattTask(GetCurrentHourComplete.Task) &&
+                                    await DeviceHelper.GattTask(GetCurrentMinuteComplete.Task) &&
+                                    await DeviceHelper.GattTask(GetCurrentSecondComplete.Task) && runOne)
+                                {
+                                    RTCDateTimeSettingsModel.SelectedCurrentDate = Convert.ToDateTime(RTCDateTimeSettingsModel.CurrentMonth + "/" + RTCDateTimeSettingsModel.CurrentDay + "/" + RTCDateTimeSettingsModel.CurrentYear, cultureinfo);
+                                    RTCDateTimeSettingsModel.IsRTCDateChanged = false;
+                                    RTCDateTimeSettingsModel.SelectedCurrentTime = new TimeSpan(Convert.ToInt32(RTCDateTimeSettingsModel.CurrentHour), Convert.ToInt32(RTCDateTimeSettingsModel.CurrentMinute), 0);
+                                    RTCDateTimeSettingsModel.IsRTCTimeChanged = false;
+                                    runOne = false;
+                                }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        ExceptionHelper.GenerateLog("GetCurrentDateTime  - " + ex.ToString(), "Error");
                     }
                     await Task.Delay(1000);
                 }

@@ -8,6 +8,7 @@ using ReactiveUI;
 using Rg.Plugins.Popup.Services;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Text;
@@ -186,14 +187,14 @@ namespace GalreVo.ViewModels
                 }
                 else
                 {
-                    if (!double.TryParse(OutputSettingsModel.ForcedOutputChannelA, out double val) || Convert.ToDouble(val) > 10.0)
+                    if (!double.TryParse(OutputSettingsModel.ForcedOutputChannelA, NumberStyles.Float, CultureInfo.InvariantCulture, out double val) || Convert.ToDouble(val) > 10.0)
                     {
                         OutputSettingsModel.ForcedOutputChannelA = OutputSettingsModel.ForcedOutputChannelAActual;
                         Application.Current.MainPage.DisplayAlert("Warning", "Max for Voltage Output should be 10.0.", "Close");
                     }
                     else
 					{
-                        OutputSettingsModel.ForcedOutputChannelA = OutputSettingsModel.ForcedOutputChannelAActual = Convert.ToString(val.ToString("0.00"));
+                        OutputSettingsModel.ForcedOutputChannelA = OutputSettingsModel.ForcedOutputChannelAActual = Convert.ToString(val.ToString("0.00", CultureInfo.InvariantCulture));
                     }
                 }
             });
@@ -205,14 +206,14 @@ namespace GalreVo.ViewModels
                 }
                 else
                 {
-                    if (!double.TryParse(OutputSettingsModel.ForcedOutputChannelB, out double val) || Convert.ToDouble(val) > 20.0)
+                    if (!double.TryParse(OutputSettingsModel.ForcedOutputChannelB, NumberStyles.Float, CultureInfo.InvariantCulture, out double val) || Convert.ToDouble(val) > 20.0)
                     {
                         OutputSettingsModel.ForcedOutputChannelB = OutputSettingsModel.ForcedOutputChannelBActual;
                         Application.Current.MainPage.DisplayAlert("Warning", "Max for Current Output should be 20.0.", "Close");
                     }
                     else
                     {
-                        OutputSettingsModel.ForcedOutputChannelB = OutputSettingsModel.ForcedOutputChannelBActual = Convert.ToString(val.ToString("0.00"));
+                        OutputSettingsModel.ForcedOutputChannelB = OutputSettingsModel.ForcedOutputChannelBActual = Convert.ToString(val.ToString("0.00", CultureInfo.InvariantCulture));
                     }
                 }
             });
@@ -435,7 +436,7 @@ namespace GalreVo.ViewModels
                                     {
                                         actualValue = GetActualValue(strBuilder.ToString());
                                         OutputSettingsModel.ForcedOutputChannelA = actualValue;
-                                        if (!string.IsNullOrEmpty(OutputSettingsModel.ForcedOutputChannelA) &&  Convert.ToDouble(OutputSettingsModel.ForcedOutputChannelA) < 0)
+                                        if (!string.IsNullOrEmpty(OutputSettingsModel.ForcedOutputChannelA) &&  Convert.ToDouble(OutputSettingsModel.ForcedOutputChannelA, CultureInfo.InvariantCulture) < 0)
                                         {
                                             ChannelAToggle = false;
                                             OutputSettingsModel.ForcedOutputChannelA = "0.00";
@@ -453,7 +454,7 @@ namespace GalreVo.ViewModels
                                     {
                                         actualValue = GetActualValue(strBuilder.ToString());
                                         OutputSettingsModel.ForcedOutputChannelB = actualValue;
-                                        if (!string.IsNullOrEmpty(OutputSettingsModel.ForcedOutputChannelB) && Convert.ToDouble(OutputSettingsModel.ForcedOutputChannelB) < 0)
+                                        if (!string.IsNullOrEmpty(OutputSettingsModel.ForcedOutputChannelB) && Convert.ToDouble(OutputSettingsModel.ForcedOutputChannelB, CultureInfo.InvariantCulture) < 0)
                                         {
                                             ChannelBToggle = false;
                                             OutputSettingsModel.ForcedOutputChannelB = "0.00";

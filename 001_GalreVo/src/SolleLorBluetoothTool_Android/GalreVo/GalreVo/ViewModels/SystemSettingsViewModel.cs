@@ -728,12 +728,17 @@ namespace GalreVo.ViewModels
                     IsReadingData = false;
                     IsPageEnable = true;
                     PageBackgroundOpacity = 1;
-                    return true;
+                    return isSuccess;
                 }
             }
             catch (Exception ex)
             {
                 ExceptionHelper.GenerateLog("GetSystemSettingData  - " + ex.ToString(), "Error");
+                IsWritingData = false;
+                IsReadingData = false;
+                IsPageEnable = true;
+                PageBackgroundOpacity = 1;
+                DisplayPopupMessage("Error", "Failed to Read System Settings.", "Close");
             }
             return false;
         }

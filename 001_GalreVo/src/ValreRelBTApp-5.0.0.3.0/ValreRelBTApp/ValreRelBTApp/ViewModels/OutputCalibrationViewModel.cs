@@ -754,6 +754,11 @@ namespace GalreVo.ViewModels
             catch (Exception ex)
             {
                 ExceptionHelper.GenerateLog("GetOutputSettingData  - " + ex.ToString(), "Error");
+                this.IsWritingData = false;
+                this.IsReadingData = false;
+                this.IsPageEnable = true;
+                this.PageBackgroundOpacity = 1;
+                this.DisplayPopupMessage("Error", "Failed to Read Output Settings.", "Close");
             }
 
             return status;

@@ -245,9 +245,9 @@ namespace GalreVo.ViewModels
         /// </summary>
         public async Task GetDeviceData()
         {
-            try
+            do
             {
-                do
+                try
                 {
                     IsReadingData = true;
                     IsPageEnable = false;
@@ -367,14 +367,14 @@ namespace GalreVo.ViewModels
                             }
                         }
                     }
-                    await Task.Delay(1000);
+                }
+                catch (Exception ex)
+                {
+                    ExceptionHelper.GenerateLog("GetDeviceData  - " + ex.ToString(), "Error");
+                }
+                await Task.Delay(1000);
 
-                } while (TXNotificationSubscription != null);
-            }
-            catch (Exception ex)
-            {
-                ExceptionHelper.GenerateLog("GetDeviceData  - " + ex.ToString(), "Error");
-            }
+            } while (TXNotificationSubscription != null);
         }
 
         #region UnitTimeBase
@@ -588,6 +588,7 @@ namespace GalreVo.ViewModels
             catch (Exception ex)
             {
                 ExceptionHelper.GenerateLog("ResetTotal  - " + ex.ToString(), "Error");
+                DisplayPopupMessage("Error", "Failed to Reset Total.", "Close");
             }
         }
 
@@ -609,6 +610,7 @@ namespace GalreVo.ViewModels
             catch (Exception ex)
             {
                 ExceptionHelper.GenerateLog("ResetGrandTotal  - " + ex.ToString(), "Error");
+                DisplayPopupMessage("Error", "Failed to Reset Grand Total and Total.", "Close");
             }
         }
 
