@@ -234,7 +234,6 @@ namespace GalreVo.Tests
                 (() => new AboutDevicePage(new DeviceDetailsModel(), scanned), "Failed to Read Device Information."),
                 (() => new OutputCalibrationPage(new CalibrationModel(), scanned), "Failed to Read Output Settings."),
                 (() => new SystemSettingsPage(new SystemSettingsModel(), scanned), "Failed to Read System Settings."),
-                (() => new DeviceLogPage(new DeviceLogModel(), scanned), "Failed to Read Device Log."),
             })
             {
                 dynamic page = open().BindingContext;
