@@ -250,7 +250,7 @@ namespace GalreVo.Tests
         {
             var scanned = LoseLink();
             var dataPage = new DeviceDataPage(scanned);
-            Task.Run(() => Navigation.PushAsync(dataPage, false)).Wait();
+            Navigation.PushAsync(dataPage, false);
             var diagnostics = (DiagnosticsViewModel)new DiagnosticsPage(new DiagnosticsModel(), scanned).BindingContext;
             Thread.Sleep(300);
 
