@@ -11,7 +11,7 @@ namespace GalreVo.Models
 
         CultureInfo cultureinfo = new CultureInfo("en-US");
 
-        #region 01A - RTC Time and Date only
+        #region RTC Time and Date only
         private bool isResetTotalChanged;
         private bool isRT50Device;
         private bool isRTCDateChanged;
@@ -26,7 +26,7 @@ namespace GalreVo.Models
         private string currentSecond;
         #endregion
 
-        #region 01B - RT50 Only
+        #region RT50 Only
         private string currentMinute;
         private string currentHour;
         private string contractHour;
@@ -34,7 +34,7 @@ namespace GalreVo.Models
         private bool totalReset;
         #endregion
 
-        #region 01C - Set Date and Time
+        #region Set Date and Time
         private string rTCDateYear;
         private string rTCDateMonth;
         private string rTCDateDay;
@@ -50,7 +50,7 @@ namespace GalreVo.Models
 
         #region Public Declaration
 
-        #region 01A - RTC Time and Date only
+        #region RTC Time and Date only
 
         public bool IsDataPolling { get; internal set; }
 
@@ -101,7 +101,7 @@ namespace GalreVo.Models
         }
         #endregion
 
-        #region 01B - RT50 Only
+        #region RT50 Only
         public string CurrentMinute
         {
             get => currentMinute; set
@@ -156,7 +156,7 @@ namespace GalreVo.Models
         }
         #endregion
 
-        #region 01C - Set Date and Time
+        #region Set Date and Time
         public string RTCDateYear { get => rTCDateYear;
             set
             {
