@@ -58,11 +58,11 @@ namespace GalreVo.Models
         #endregion
 
         #region Channel A Output Type
-        public object ChannelAOutputTypeValue => IsRT50Device ? ConfigurationManager.GetChannelOutputType().Take(2).ToList() : ConfigurationManager.GetChannelOutputType().Take(4).ToList<KeyValuePair<int, string>>();
+        public object ChannelAOutputTypeValue => IsRT50Device ? ConfigurationManager.GetChannelOutputType().Take(2).ToList() : ConfigurationManager.GetChannelOutputType().Take(4).ToList();
         #endregion
 
         #region Channel B Output Type
-        public object ChannelBOutputTypeValue => ConfigurationManager.GetChannelOutputType().Skip<KeyValuePair<int, string>>(4).ToList<KeyValuePair<int, string>>();
+        public object ChannelBOutputTypeValue => ConfigurationManager.GetChannelOutputType().Skip(4).ToList();
         #endregion
 
         #region SelectedChannel A Output Type

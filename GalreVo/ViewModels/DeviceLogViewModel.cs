@@ -228,7 +228,7 @@ namespace GalreVo.ViewModels
             string datetime = "0";
             if (!string.IsNullOrEmpty(value) && value != "0")
             {
-                datetime = DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(value) + 946684800).DateTime.ToString().ToString();
+                datetime = DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(value) + 946684800).DateTime.ToString();
             }
             return datetime;
         }

@@ -251,7 +251,7 @@ namespace GalreVo.ViewModels
                         if (DiagnosticsModel.IsDataPolling)
                         {
                             if (!CharacteristicTX.IsNotifying)
-                                await CharacteristicTX.EnableNotifications().GetAwaiter();
+                                await CharacteristicTX.EnableNotifications();
 
                             if (CharacteristicRX.CanWriteWithResponse() && CharacteristicTX.CanNotify())
                             {
@@ -308,7 +308,7 @@ namespace GalreVo.ViewModels
             GetDiagnosticsDataComplete = new TaskCompletionSource<bool>();
             string value = Constant.COMMAND_DIAGNOSTICS_FREQUENCY_GET;
             byte[] data = System.Text.Encoding.UTF8.GetBytes(value);
-            await CharacteristicRX.Write(data).GetAwaiter();
+            await CharacteristicRX.Write(data);
         }
     }
 }

@@ -829,7 +829,7 @@ namespace GalreVo.ViewModels
                                 if (this.strBuilder.ToString().StartsWith("$got,"))
                                 {
                                     string address = this.GetAddressValue(this.strBuilder.ToString());
-                                    switch (Convert.ToString(address))
+                                    switch (address)
                                     {
                                         case "42":
                                             {
@@ -861,7 +861,7 @@ namespace GalreVo.ViewModels
                                 else if (this.strBuilder.ToString().StartsWith("$sot,"))
                                 {
                                     string address = this.GetAddressValue(this.strBuilder.ToString());
-                                    switch (Convert.ToString(address))
+                                    switch (address)
                                     {
                                         case "41":
                                             {

@@ -187,14 +187,14 @@ namespace GalreVo.ViewModels
                 }
                 else
                 {
-                    if (!double.TryParse(OutputSettingsModel.ForcedOutputChannelA, NumberStyles.Float, CultureInfo.InvariantCulture, out double val) || Convert.ToDouble(val) > 10.0)
+                    if (!double.TryParse(OutputSettingsModel.ForcedOutputChannelA, NumberStyles.Float, CultureInfo.InvariantCulture, out double val) || val > 10.0)
                     {
                         OutputSettingsModel.ForcedOutputChannelA = OutputSettingsModel.ForcedOutputChannelAActual;
                         Application.Current.MainPage.DisplayAlert("Warning", "Max for Voltage Output should be 10.0.", "Close");
                     }
                     else
 					{
-                        OutputSettingsModel.ForcedOutputChannelA = OutputSettingsModel.ForcedOutputChannelAActual = Convert.ToString(val.ToString("0.00", CultureInfo.InvariantCulture));
+                        OutputSettingsModel.ForcedOutputChannelA = OutputSettingsModel.ForcedOutputChannelAActual = val.ToString("0.00", CultureInfo.InvariantCulture);
                     }
                 }
             });
@@ -206,14 +206,14 @@ namespace GalreVo.ViewModels
                 }
                 else
                 {
-                    if (!double.TryParse(OutputSettingsModel.ForcedOutputChannelB, NumberStyles.Float, CultureInfo.InvariantCulture, out double val) || Convert.ToDouble(val) > 20.0)
+                    if (!double.TryParse(OutputSettingsModel.ForcedOutputChannelB, NumberStyles.Float, CultureInfo.InvariantCulture, out double val) || val > 20.0)
                     {
                         OutputSettingsModel.ForcedOutputChannelB = OutputSettingsModel.ForcedOutputChannelBActual;
                         Application.Current.MainPage.DisplayAlert("Warning", "Max for Current Output should be 20.0.", "Close");
                     }
                     else
                     {
-                        OutputSettingsModel.ForcedOutputChannelB = OutputSettingsModel.ForcedOutputChannelBActual = Convert.ToString(val.ToString("0.00", CultureInfo.InvariantCulture));
+                        OutputSettingsModel.ForcedOutputChannelB = OutputSettingsModel.ForcedOutputChannelBActual = val.ToString("0.00", CultureInfo.InvariantCulture);
                     }
                 }
             });

@@ -193,91 +193,91 @@ namespace GalreVo.ViewModels
                             {
                                 string address = GetAddressValue(strBuilder.ToString());
                                 #region "GET Methods"
-                                if (address == Convert.ToString((int)Constant.SET_TOTAL_ENABLED))
+                                if (address == Convert.ToString(Constant.SET_TOTAL_ENABLED))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.TotalReset = (getData == "0" ? false : true);
                                     GetContractTotalEnabledComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_MINUTE_COUNTER))
+                                else if (address == Convert.ToString(Constant.SET_TIME_MINUTE_COUNTER))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.ContractMinute = getData;
                                     GetContractTimeMinuteComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_HOUR_COUNTER))
+                                else if (address == Convert.ToString(Constant.SET_TIME_HOUR_COUNTER))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.ContractHour = getData;
                                     GetContractTimeHourComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_CURRENT_DATE_YEAR))
+                                else if (address == Convert.ToString(Constant.SET_CURRENT_DATE_YEAR))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.CurrentYear = getData;
                                     GetCurrentYearComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_CURRENT_DATE_MONTH))
+                                else if (address == Convert.ToString(Constant.SET_CURRENT_DATE_MONTH))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.CurrentMonth = getData;
                                     GetCurrentMonthComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_CURRENT_DATE_DAY))
+                                else if (address == Convert.ToString(Constant.SET_CURRENT_DATE_DAY))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.CurrentDay = getData;
                                     GetCurrentDayComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_CURRENT_TIME_HOUR))
+                                else if (address == Convert.ToString(Constant.SET_CURRENT_TIME_HOUR))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.CurrentHour = getData;
                                     GetCurrentHourComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_CURRENT_TIME_MINUTE))
+                                else if (address == Convert.ToString(Constant.SET_CURRENT_TIME_MINUTE))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.CurrentMinute = getData;
                                     GetCurrentMinuteComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_CURRENT_TIME_SECOND))
+                                else if (address == Convert.ToString(Constant.SET_CURRENT_TIME_SECOND))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.CurrentSecond = getData;
                                     GetCurrentSecondComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_DATE_YEAR))
+                                else if (address == Convert.ToString(Constant.SET_DATE_YEAR))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.RTCDateYear = getData;
                                     GetRTCDateYearComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_DATE_MONTH))
+                                else if (address == Convert.ToString(Constant.SET_DATE_MONTH))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.RTCDateMonth = getData;
                                     GetRTCDateMonthComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_DATE_DAY))
+                                else if (address == Convert.ToString(Constant.SET_DATE_DAY))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.RTCDateDay = getData;
                                     GetRTCDateDayComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_HOUR))
+                                else if (address == Convert.ToString(Constant.SET_TIME_HOUR))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.RTCTimeHour = getData;
                                     GetRTCTimeHourComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_MINUTE))
+                                else if (address == Convert.ToString(Constant.SET_TIME_MINUTE))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.RTCTimeMinute = getData;
                                     GetRTCTimeMinuteComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_SECOND))
+                                else if (address == Convert.ToString(Constant.SET_TIME_SECOND))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
                                     RTCDateTimeSettingsModel.RTCTimeSecond = getData;
@@ -289,47 +289,47 @@ namespace GalreVo.ViewModels
                             {
                                 string address = GetAddressValue(strBuilder.ToString());
                                 #region "SET Methods"
-                                if (address == Convert.ToString((int)Constant.SET_TOTAL_ENABLED))
+                                if (address == Convert.ToString(Constant.SET_TOTAL_ENABLED))
                                 {
                                     SetContractTimeEnabledComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_MINUTE_COUNTER))
+                                else if (address == Convert.ToString(Constant.SET_TIME_MINUTE_COUNTER))
                                 {
                                     SetContractTimeMinuteComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_HOUR_COUNTER))
+                                else if (address == Convert.ToString(Constant.SET_TIME_HOUR_COUNTER))
                                 {
                                     SetContractTimeHourComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_RTC))
+                                else if (address == Convert.ToString(Constant.SET_RTC))
                                 {
                                     SetRTCDateComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_DATE_YEAR))
+                                else if (address == Convert.ToString(Constant.SET_DATE_YEAR))
                                 {
                                     SetRTCDateYearComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_DATE_MONTH))
+                                else if (address == Convert.ToString(Constant.SET_DATE_MONTH))
                                 {
                                     SetRTCDateMonthComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_DATE_DAY))
+                                else if (address == Convert.ToString(Constant.SET_DATE_DAY))
                                 {
                                     SetRTCDateDayComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_RTC_TIME))
+                                else if (address == Convert.ToString(Constant.SET_RTC_TIME))
                                 {
                                     SetRTCTimeComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_HOUR))
+                                else if (address == Convert.ToString(Constant.SET_TIME_HOUR))
                                 {
                                     SetRTCTimeHourComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_MINUTE))
+                                else if (address == Convert.ToString(Constant.SET_TIME_MINUTE))
                                 {
                                     SetRTCTimeMinuteComplete?.TrySetResult(true);
                                 }
-                                else if (address == Convert.ToString((int)Constant.SET_TIME_SECOND))
+                                else if (address == Convert.ToString(Constant.SET_TIME_SECOND))
                                 {
                                     SetRTCTimeSecondComplete?.TrySetResult(true);
                                 }
