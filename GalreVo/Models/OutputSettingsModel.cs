@@ -101,9 +101,7 @@ namespace GalreVo.Models
 
         private KeyValuePair<int, string> GetEnumValue(int Outputtype, List<KeyValuePair<int, string>> collection)
         {
-            var Value = collection.Where((item) => item.Key == Outputtype).FirstOrDefault();
-
-            return Value;
+            return collection.Where((item) => item.Key == Outputtype).FirstOrDefault();
         }
 
         #region Channel A Setting OutputType

@@ -579,9 +579,7 @@ namespace GalreVo.ViewModels
             {
                 ResetTotalComplete = new TaskCompletionSource<bool>();
 
-                var actualDate = $"{1}";
-
-                string cmd = string.Format(Constant.COMMAND_RESET_TOTAL_SET, actualDate);
+                string cmd = string.Format(Constant.COMMAND_RESET_TOTAL_SET, "1");
                 // Write the command
                 await CharacteristicRX.Write(Encoding.UTF8.GetBytes(cmd));
             }
@@ -601,9 +599,7 @@ namespace GalreVo.ViewModels
             {
                 ResetGrandTotalComplete = new TaskCompletionSource<bool>(); 
 
-                var actualDate = $"{1}";
-
-                string cmd = string.Format(Constant.COMMAND_RESET_GRAND_TOTAL_SET, actualDate);
+                string cmd = string.Format(Constant.COMMAND_RESET_GRAND_TOTAL_SET, "1");
                 // Write the command
                 await CharacteristicRX.Write(Encoding.UTF8.GetBytes(cmd));
             }

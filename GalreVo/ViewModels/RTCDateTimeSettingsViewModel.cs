@@ -412,7 +412,6 @@ namespace GalreVo.ViewModels
                     IsWritingData = true;
                     IsReadingData = false;
 
-                    _ = RTCDateTimeSettingsModel.SelectedCurrentDate;
                     RTCDateTimeSettingsModel.RTCDateMonth = RTCDateTimeSettingsModel.SelectedCurrentDate.Month.ToString();
                     RTCDateTimeSettingsModel.RTCDateDay = RTCDateTimeSettingsModel.SelectedCurrentDate.Day.ToString();
                     RTCDateTimeSettingsModel.RTCDateYear = RTCDateTimeSettingsModel.SelectedCurrentDate.Year.ToString().Remove(0, 2);
@@ -549,7 +548,6 @@ namespace GalreVo.ViewModels
 
         async Task SetRTCTimeMinute()
         {
-            _ = RTCDateTimeSettingsModel.SelectedCurrentTime;
             RTCDateTimeSettingsModel.RTCTimeMinute = new DateTime().Add(RTCDateTimeSettingsModel.SelectedCurrentTime).Minute.ToString();
             SetRTCTimeMinuteComplete = new TaskCompletionSource<bool>();
             string command = string.Format(Constant.COMMAND_TIME_MINUTE_SET, RTCDateTimeSettingsModel.RTCTimeMinute);
@@ -559,7 +557,6 @@ namespace GalreVo.ViewModels
 
         async Task SetRTCTimeHour()
         {
-            _ = RTCDateTimeSettingsModel.SelectedCurrentTime;
             RTCDateTimeSettingsModel.RTCTimeHour = new DateTime().Add(RTCDateTimeSettingsModel.SelectedCurrentTime).Hour.ToString();
             SetRTCTimeHourComplete = new TaskCompletionSource<bool>();
             string command = string.Format(Constant.COMMAND_TIME_HOUR_SET, RTCDateTimeSettingsModel.RTCTimeHour);
@@ -659,7 +656,6 @@ namespace GalreVo.ViewModels
 
         async Task SetContractTimeHour()
         {
-            _ = RTCDateTimeSettingsModel.SelectedContractTime;
             RTCDateTimeSettingsModel.ContractHour = new DateTime().Add(RTCDateTimeSettingsModel.SelectedContractTime).Hour.ToString();
             SetContractTimeHourComplete = new TaskCompletionSource<bool>();
             string command = string.Format(Constant.COMMAND_CONTRACT_TIME_HOUR_SET, RTCDateTimeSettingsModel.ContractHour);
@@ -669,7 +665,6 @@ namespace GalreVo.ViewModels
 
         async Task SetContractTimeMinute()
         {
-            _ = RTCDateTimeSettingsModel.SelectedContractTime;
             RTCDateTimeSettingsModel.ContractMinute = new DateTime().Add(RTCDateTimeSettingsModel.SelectedContractTime).Minute.ToString();
             SetContractTimeMinuteComplete = new TaskCompletionSource<bool>();
             string command = string.Format(Constant.COMMAND_CONTRACT_TIME_MINUTE_SET, RTCDateTimeSettingsModel.ContractMinute);

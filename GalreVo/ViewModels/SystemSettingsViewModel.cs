@@ -835,8 +835,7 @@ namespace GalreVo.ViewModels
 
         private KeyValuePair<int, string> GetEnumValue(int volumeBaseValue, List<KeyValuePair<int, string>> collection)
         {
-            var res = collection.Where(volB => volB.Key == volumeBaseValue).FirstOrDefault();
-            return res;
+            return collection.Where(volB => volB.Key == volumeBaseValue).FirstOrDefault();
         }
 
         #endregion
