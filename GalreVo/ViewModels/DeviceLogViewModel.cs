@@ -152,7 +152,7 @@ namespace GalreVo.ViewModels
                                 if (strBuilder.ToString().StartsWith("$gotlog,"))
                                 {
                                     int addressValue = GetLogAddressValue(strBuilder.ToString());
-                                    if (addressValue >= 0 && addressValue <= LOG_END)
+                                    if (addressValue >= LOG_START && addressValue <= LOG_END)
                                     {
                                         deviceLogData = strBuilder.Replace("$gotlog,", "").ToString();
                                         if (DeviceLogModel.DeviceLogList == null)
