@@ -227,9 +227,9 @@ namespace GalreVo.Models
             }
         }
 
-        KeyValuePair<int, string> GetEnumValue(int Outputtype, List<KeyValuePair<int, string>> collection)
+        KeyValuePair<int, string> GetEnumValue(int outputType, List<KeyValuePair<int, string>> collection)
         {
-           return collection.Where(item => item.Key == Outputtype).FirstOrDefault();
+           return collection.Where(item => item.Key == outputType).FirstOrDefault();
         }
 
 

@@ -112,13 +112,13 @@ namespace GalreVo.ViewModels
             }
         }
 
-        private int fontSizeHeaderLebel;
+        private int fontSizeHeaderLabel;
         public int FontSizeHeaderLabel
         {
-            get { return fontSizeHeaderLebel; }
+            get { return fontSizeHeaderLabel; }
             set
             {
-                this.RaiseAndSetIfChanged(ref fontSizeHeaderLebel, value);
+                this.RaiseAndSetIfChanged(ref fontSizeHeaderLabel, value);
             }
         }
 

@@ -399,9 +399,9 @@ namespace GalreVo.ViewModels
             ResetFactoryComplete = new TaskCompletionSource<bool>();
 
             var command = string.Format(Constant.COMMAND_RESET_DEVICE_SET);
-            var readBuff = Encoding.UTF8.GetBytes(command);
+            var commandInBytes = Encoding.UTF8.GetBytes(command);
 
-            await CharacteristicRX.Write(readBuff);
+            await CharacteristicRX.Write(commandInBytes);
         }
 
         /// <summary>
@@ -413,9 +413,9 @@ namespace GalreVo.ViewModels
             SetPasswordComplete = new TaskCompletionSource<bool>();
 
             var command = string.Format(Constant.COMMAND_DEVICE_PASSWORD_SET);
-            var readBuff = Encoding.UTF8.GetBytes(command);
+            var commandInBytes = Encoding.UTF8.GetBytes(command);
 
-            await CharacteristicRX.Write(readBuff);
+            await CharacteristicRX.Write(commandInBytes);
         }
 
         /// <summary>

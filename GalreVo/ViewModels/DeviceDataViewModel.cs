@@ -666,52 +666,52 @@ namespace GalreVo.ViewModels
                         {
                             if (strBuilder.ToString().StartsWith("$got,"))
                             {
-                                string addByte = GetAddressValue(strBuilder.ToString());
-                                if (addByte == Convert.ToString(40))
+                                string address = GetAddressValue(strBuilder.ToString());
+                                if (address == Convert.ToString(40))
                                 {
                                     retValue = GetActualValue(strBuilder.ToString());
                                     DeviceModel.OutputValueChannelA = retValue;
                                     GetVoltageComplete?.TrySetResult(true);
                                 }
-                                else if (addByte == Convert.ToString(60))
+                                else if (address == Convert.ToString(60))
                                 {
                                     retValue = GetActualValue(strBuilder.ToString());
                                     DeviceModel.OutputValueChannelB = retValue;
                                     GetCurrentComplete?.TrySetResult(true);
                                 }
-                                else if (addByte == Convert.ToString(22))
+                                else if (address == Convert.ToString(22))
                                 {
                                     retValue = GetActualValue(strBuilder.ToString());
                                     DeviceModel.FlowRate = retValue;
                                     GetFlowRateComplete?.TrySetResult(true);
                                 }
-                                else if (addByte == Convert.ToString(23))
+                                else if (address == Convert.ToString(23))
                                 {
                                     retValue = GetActualValue(strBuilder.ToString());
                                     DeviceModel.VolumeTotal = retValue;
                                     GetVolumeTotalComplete?.TrySetResult(true);
                                 }
-                                else if (addByte == Convert.ToString(24))
+                                else if (address == Convert.ToString(24))
                                 {
                                     retValue = GetActualValue(strBuilder.ToString());
                                     DeviceModel.VolumeGrandTotal = retValue;
                                     GetVolumeGrandTotalComplete?.TrySetResult(true);
                                 }
-                                else if (addByte == Convert.ToString(2))
+                                else if (address == Convert.ToString(2))
                                 {
                                     retValue = GetActualValue(strBuilder.ToString());
                                     DeviceModel.FlowTimeBaseValue = retValue;
                                     DeviceModel.FlowRateUnit = DataConversionHelper.GetVolumeBaseUnit(DeviceModel.FlowVolumeBaseValue) + "/" + DataConversionHelper.GetTimeBaseUnit(DeviceModel.FlowTimeBaseValue);
                                     GetFlowTimeBaseValueComplete?.TrySetResult(true);
                                 }
-                                else if (addByte == Convert.ToString(3))
+                                else if (address == Convert.ToString(3))
                                 {
                                     retValue = GetActualValue(strBuilder.ToString());
                                     DeviceModel.FlowVolumeBaseValue = retValue;
                                     DeviceModel.FlowRateUnit = DataConversionHelper.GetVolumeBaseUnit(DeviceModel.FlowVolumeBaseValue) + "/" + DataConversionHelper.GetTimeBaseUnit(DeviceModel.FlowTimeBaseValue);
                                     GetFlowVolumeBaseValueComplete?.TrySetResult(true);
                                 }
-                                else if (addByte == Convert.ToString(10))
+                                else if (address == Convert.ToString(10))
                                 {
                                     retValue = GetActualValue(strBuilder.ToString());
                                     DeviceModel.TotalVolumeBaseValue = retValue;
@@ -722,12 +722,12 @@ namespace GalreVo.ViewModels
                             }
                             else if (strBuilder.ToString().StartsWith("$sot,"))
                             {
-                                string addByte = GetAddressValue(strBuilder.ToString());
-                                if (addByte == Convert.ToString(25))
+                                string address = GetAddressValue(strBuilder.ToString());
+                                if (address == Convert.ToString(25))
                                 {
                                     ResetTotalComplete?.TrySetResult(true);
                                 }
-                                else if (addByte == Convert.ToString(26))
+                                else if (address == Convert.ToString(26))
                                 {
                                     ResetGrandTotalComplete?.TrySetResult(true);
                                 }

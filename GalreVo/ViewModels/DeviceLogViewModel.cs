@@ -182,7 +182,7 @@ namespace GalreVo.ViewModels
 
         private int GetLogAddressValue(string value)
         {
-            int addres = -1;
+            int address = -1;
             if (!string.IsNullOrEmpty(value))
             {
                 if (value.StartsWith("$gotlog,"))
@@ -190,11 +190,11 @@ namespace GalreVo.ViewModels
                     string[] valueArray = value.Split(',');
                     if (valueArray.Length >= 2)
                     {
-                        int.TryParse(valueArray[1], out addres);
+                        int.TryParse(valueArray[1], out address);
                     }
                 }
             }
-            return addres;
+            return address;
         }
 
         private List<DeviceLogModel> GetDeviceLogData()

@@ -50,8 +50,8 @@ namespace GalreVo.ViewModels
             get => value;
             set
             {
-                var value1 = GetCharacteristicData(value);
-                this.RaiseAndSetIfChanged(ref this.value, value1);
+                var actualValue = GetCharacteristicData(value);
+                this.RaiseAndSetIfChanged(ref this.value, actualValue);
             }
         }
 
@@ -188,17 +188,17 @@ namespace GalreVo.ViewModels
 
                 SwipeDeviceList = new Command<string>(Swiped);
 
-                this.SelectDevice = ReactiveCommand.Create<ScanResultViewModel>(_ =>
+                this.SelectDevice = ReactiveCommand.Create<ScanResultViewModel>(scanResultViewModel =>
                 {
                     try
                     {
                         //Prevent Device Selection When Device Not Found
-                        if (_.Name.Equals("No Devices Found"))
+                        if (scanResultViewModel.Name.Equals("No Devices Found"))
                         {
                             return;
                         }
 
-                        if (_.Device.Status == ConnectionStatus.Connected)
+                        if (scanResultViewModel.Device.Status == ConnectionStatus.Connected)
                         {
                             UserDialogs.Instance.Toast("Device already connected.");
                             return;
@@ -207,9 +207,9 @@ namespace GalreVo.ViewModels
                         this.PageBackgroundOpacity = 0.5;
                         this.IsPageEnable = false;
                         this.IsDeviceConnecting = true;
-                        DeviceDetail = _.Device;
+                        DeviceDetail = scanResultViewModel.Device;
 
-                        if (_.Device.Status == ConnectionStatus.Disconnected)
+                        if (scanResultViewModel.Device.Status == ConnectionStatus.Disconnected)
                         {
                             ScanSubscription?.Dispose();
                             this.ScanSubscription = null;
@@ -221,24 +221,24 @@ namespace GalreVo.ViewModels
                                 AutoConnect = false
                             };
 
-                            _.Device.Connect(config);
+                            scanResultViewModel.Device.Connect(config);
                         }
 
-                        if (_.StatusSubscription == null)
+                        if (scanResultViewModel.StatusSubscription == null)
                         {
-                            _.StatusSubscription = _.Device.WhenStatusChanged().ObserveOn(RxApp.MainThreadScheduler).Subscribe(async status =>
+                            scanResultViewModel.StatusSubscription = scanResultViewModel.Device.WhenStatusChanged().ObserveOn(RxApp.MainThreadScheduler).Subscribe(async status =>
                             {
                                 switch (status)
                                 {
                                     case ConnectionStatus.Connecting:
-                                        _.IsConnected = false;
+                                        scanResultViewModel.IsConnected = false;
                                         break;
 
                                     case ConnectionStatus.Connected:
                                         ScanSubscription?.Dispose();
                                         this.ScanSubscription = null;
                                         this.IsDeviceConnecting = false;
-                                        ScanResultDevice = _;
+                                        ScanResultDevice = scanResultViewModel;
                                         ScanResultDevice.IsConnected = true;
                                         var isTaskCompleted = await this.DiscoverGattServices();
                                         if (isTaskCompleted)
@@ -269,11 +269,11 @@ namespace GalreVo.ViewModels
                                         break;
 
                                     case ConnectionStatus.Disconnected:
-                                        if (_.IsConnected)
+                                        if (scanResultViewModel.IsConnected)
                                         {
-                                            _.IsConnected = false;
-                                            _.StatusSubscription?.Dispose();
-                                            _.StatusSubscription = null;
+                                            scanResultViewModel.IsConnected = false;
+                                            scanResultViewModel.StatusSubscription?.Dispose();
+                                            scanResultViewModel.StatusSubscription = null;
                                             await DeviceHelper.NavigateToDeviceScanPage();
                                             await this.StartBLEScan();
                                         }
@@ -283,7 +283,7 @@ namespace GalreVo.ViewModels
                             });
                         }
 
-                        Task.Run(() => this.CheckDeviceConnected(_));
+                        Task.Run(() => this.CheckDeviceConnected(scanResultViewModel));
                     }
                     catch (Exception ex)
                     {
@@ -395,7 +395,7 @@ namespace GalreVo.ViewModels
             CharacteristicRXDiscovered = new TaskCompletionSource<bool>();
             CharacteristicTXDiscovered = new TaskCompletionSource<bool>();
 
-            IDisposable ServiceDiscoverySubscription = ScanResultDevice.Device
+            IDisposable serviceDiscoverySubscription = ScanResultDevice.Device
                 .WhenAnyCharacteristicDiscovered()
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(chs =>
@@ -453,7 +453,7 @@ namespace GalreVo.ViewModels
                 ExceptionHelper.GenerateLog("DiscoverGattServices - " + ex.ToString(), "Error");
             }
 
-            ServiceDiscoverySubscription?.Dispose();
+            serviceDiscoverySubscription?.Dispose();
             this.IsDiscoveringServices = false;
 
             return servicesDiscovered;
@@ -479,7 +479,7 @@ namespace GalreVo.ViewModels
         {
             bool isDevice = false;
             bool isPowerSource = false;
-            IDisposable UpdateValueSubscription = ScanResultDevice.CharacteristicTX?.WhenNotificationReceived()
+            IDisposable updateValueSubscription = ScanResultDevice.CharacteristicTX?.WhenNotificationReceived()
                 .Subscribe(x => this.SetReadValue(x, true), ex => { UserDialogs.Instance.Alert(ex.ToString()); });
 
             try
@@ -532,7 +532,7 @@ namespace GalreVo.ViewModels
             }
             finally
             {
-                UpdateValueSubscription?.Dispose();
+                updateValueSubscription?.Dispose();
                 this.IsReadingData = false;
             }
 

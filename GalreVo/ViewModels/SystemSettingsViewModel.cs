@@ -434,17 +434,17 @@ namespace GalreVo.ViewModels
             var valueString = string.Empty;
             if (!string.IsNullOrEmpty(value))
             {
-                var atChars = value.ToCharArray();
-                foreach (var atSign in atChars)
+                var characters = value.ToCharArray();
+                foreach (var character in characters)
                 {
-                    if (atSign == '$')
+                    if (character == '$')
                     {
                         strBuilder.Clear();
-                        strBuilder.Append(atSign);
+                        strBuilder.Append(character);
                     }
                     else if (strBuilder.Length != 0)
                     {
-                        if (atSign == '\r')
+                        if (character == '\r')
                         {
                             if (strBuilder.ToString().StartsWith("$got,"))
                             {
@@ -580,7 +580,7 @@ namespace GalreVo.ViewModels
                         }
                         else
                         {
-                            strBuilder.Append(atSign);
+                            strBuilder.Append(character);
                         }
                     }
                 }
@@ -590,7 +590,7 @@ namespace GalreVo.ViewModels
 
         private string GetAddressValue(string value)
         {
-            var hexAddress = string.Empty;
+            var address = string.Empty;
             if (!string.IsNullOrEmpty(value))
             {
                 if (value.StartsWith("$got,") || value.StartsWith("$sot,"))
@@ -598,11 +598,11 @@ namespace GalreVo.ViewModels
                     string[] getStrings = value.Split(',');
                     if (getStrings.Length >= 2)
                     {
-                        hexAddress = getStrings[1];
+                        address = getStrings[1];
                     }
                 }
             }
-            return hexAddress;
+            return address;
         }
 
         private string GetActualValue(string value)
