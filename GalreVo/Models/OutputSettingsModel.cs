@@ -52,7 +52,7 @@ namespace GalreVo.Models
 
         #endregion
 
-        #region Is 50 Device
+        #region Is RT50 Device
         public bool IsRT50Device { get => isRT50Device; set => this.RaiseAndSetIfChanged(ref isRT50Device, value, nameof(IsRT50Device)); }
 
         #endregion
@@ -70,9 +70,9 @@ namespace GalreVo.Models
         {
             get
             {
-                int Outputtype = Convert.ToInt32(ChannelAOutputType);
+                int outputType = Convert.ToInt32(ChannelAOutputType);
 
-                return GetEnumValue(Outputtype, ChannelAOutputTypeValue as List<KeyValuePair<int, string>>);
+                return GetEnumValue(outputType, ChannelAOutputTypeValue as List<KeyValuePair<int, string>>);
             }
             set
             {
@@ -87,9 +87,9 @@ namespace GalreVo.Models
         {
             get
             {
-                int outputtype = Convert.ToInt32(ChannelBOutputType);
+                int outputType = Convert.ToInt32(ChannelBOutputType);
 
-                return GetEnumValue(outputtype, ChannelBOutputTypeValue as List<KeyValuePair<int, string>>);
+                return GetEnumValue(outputType, ChannelBOutputTypeValue as List<KeyValuePair<int, string>>);
             }
             set
             {
@@ -99,9 +99,9 @@ namespace GalreVo.Models
         }
         #endregion
 
-        private KeyValuePair<int, string> GetEnumValue(int Outputtype, List<KeyValuePair<int, string>> collection)
+        private KeyValuePair<int, string> GetEnumValue(int outputType, List<KeyValuePair<int, string>> collection)
         {
-            return collection.Where((item) => item.Key == Outputtype).FirstOrDefault();
+            return collection.Where((item) => item.Key == outputType).FirstOrDefault();
         }
 
         #region Channel A Setting OutputType

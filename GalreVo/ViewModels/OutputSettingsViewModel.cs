@@ -109,7 +109,7 @@ namespace GalreVo.ViewModels
         public string DeviceName { get; set; }
         #endregion
 
-        #region Constructior
+        #region Constructor
         public OutputSettingsViewModel(OutputSettingsModel outputSettingsModel, ScanResultViewModel scanResultViewModel)
         {
             device = scanResultViewModel.Device;
@@ -347,8 +347,8 @@ namespace GalreVo.ViewModels
             {
                 var value = ChannelBToggle ? OutputSettingsModel.ForcedOutputChannelB : "-1";
 				SetForcedOutputChannelBComplete = new TaskCompletionSource<bool>();
-                var writeForcedOutputChannelACommand = string.Format(Constant.COMMAND_FORCED_OUTPUT_CHANNEL_B_SET, value);
-                var bytes = Encoding.UTF8.GetBytes(writeForcedOutputChannelACommand);
+                var writeForcedOutputChannelBCommand = string.Format(Constant.COMMAND_FORCED_OUTPUT_CHANNEL_B_SET, value);
+                var bytes = Encoding.UTF8.GetBytes(writeForcedOutputChannelBCommand);
                 await CharacteristicRX.Write(bytes);
             }
             catch (Exception ex)
@@ -361,8 +361,8 @@ namespace GalreVo.ViewModels
             try
 			{
                 SetChannelAOutputTypeComplete = new TaskCompletionSource<bool>();
-                var writeForcedOutputChannelACommand = string.Format(Constant.COMMAND_CHANNEL_A_OUTPUT_TYPE_SET, OutputSettingsModel.ChannelAOutputType);
-                var bytes = Encoding.UTF8.GetBytes(writeForcedOutputChannelACommand);
+                var writeChannelAOutputTypeCommand = string.Format(Constant.COMMAND_CHANNEL_A_OUTPUT_TYPE_SET, OutputSettingsModel.ChannelAOutputType);
+                var bytes = Encoding.UTF8.GetBytes(writeChannelAOutputTypeCommand);
                 await CharacteristicRX.Write(bytes);
             }
             catch (Exception ex)
@@ -375,8 +375,8 @@ namespace GalreVo.ViewModels
             try
             {
 				SetChannelBOutputTypeComplete = new TaskCompletionSource<bool>();
-                var writeForcedOutputChannelACommand = string.Format(Constant.COMMAND_CHANNEL_B_OUTPUT_TYPE_SET, OutputSettingsModel.ChannelBOutputType);
-                var bytes = Encoding.UTF8.GetBytes(writeForcedOutputChannelACommand);
+                var writeChannelBOutputTypeCommand = string.Format(Constant.COMMAND_CHANNEL_B_OUTPUT_TYPE_SET, OutputSettingsModel.ChannelBOutputType);
+                var bytes = Encoding.UTF8.GetBytes(writeChannelBOutputTypeCommand);
                 await CharacteristicRX.Write(bytes);
             }
             catch (Exception ex)
@@ -590,8 +590,8 @@ namespace GalreVo.ViewModels
             try
             {
                 GetForcedOutputChannelBComplete = new TaskCompletionSource<bool>();
-                var readForcedOutputChannelACommand = Constant.COMMAND_FORCED_OUTPUT_CHANNEL_B_GET;
-                var bytes = Encoding.UTF8.GetBytes(readForcedOutputChannelACommand);
+                var readForcedOutputChannelBCommand = Constant.COMMAND_FORCED_OUTPUT_CHANNEL_B_GET;
+                var bytes = Encoding.UTF8.GetBytes(readForcedOutputChannelBCommand);
                 await CharacteristicRX.Write(bytes);
             }
             catch (Exception ex)
