@@ -398,7 +398,7 @@ namespace GalreVo.ViewModels
         {
             ResetFactoryComplete = new TaskCompletionSource<bool>();
 
-            var command = string.Format(Constant.COMMAND_RESET_DEVICE_SET);
+            var command = Constant.COMMAND_RESET_DEVICE_SET;
             var commandInBytes = Encoding.UTF8.GetBytes(command);
 
             await CharacteristicRX.Write(commandInBytes);
@@ -412,7 +412,7 @@ namespace GalreVo.ViewModels
         {
             SetPasswordComplete = new TaskCompletionSource<bool>();
 
-            var command = string.Format(Constant.COMMAND_DEVICE_PASSWORD_SET);
+            var command = Constant.COMMAND_DEVICE_PASSWORD_SET;
             var commandInBytes = Encoding.UTF8.GetBytes(command);
 
             await CharacteristicRX.Write(commandInBytes);

@@ -442,7 +442,7 @@ namespace GalreVo.ViewModels
         {
             GetBacklightEnabledComplete = new TaskCompletionSource<bool>();
 
-            String strCommand = string.Format(Constant.COMMAND_BACKLIGHT_ENABLED_GET);
+            String strCommand = Constant.COMMAND_BACKLIGHT_ENABLED_GET;
 
             byte[] bytecommand = Encoding.UTF8.GetBytes(strCommand);
 
@@ -454,7 +454,7 @@ namespace GalreVo.ViewModels
         {
             GetBacklightAlwaysONComplete = new TaskCompletionSource<bool>();
 
-            String strCommand = string.Format(Constant.COMMAND_BACKLIGHT_ALWAYS_ON_GET);
+            String strCommand = Constant.COMMAND_BACKLIGHT_ALWAYS_ON_GET;
 
             byte[] bytecommand = Encoding.UTF8.GetBytes(strCommand);
 
@@ -466,7 +466,7 @@ namespace GalreVo.ViewModels
         {
             GetBacklightONTimeComplete = new TaskCompletionSource<bool>();
 
-            String strCommand = string.Format(Constant.COMMAND_BACKLIGHT_ON_TIME_GET);
+            String strCommand = Constant.COMMAND_BACKLIGHT_ON_TIME_GET;
 
             byte[] bytecommand = Encoding.UTF8.GetBytes(strCommand);
 
@@ -478,7 +478,7 @@ namespace GalreVo.ViewModels
         {
             GetGateTimeComplete = new TaskCompletionSource<bool>();
 
-            String strCommand = string.Format(Constant.COMMAND_GATE_TIME_GET);
+            String strCommand = Constant.COMMAND_GATE_TIME_GET;
 
             byte[] bytecommand = Encoding.UTF8.GetBytes(strCommand);
 

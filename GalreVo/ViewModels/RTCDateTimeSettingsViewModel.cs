@@ -196,7 +196,7 @@ namespace GalreVo.ViewModels
                                 if (address == Convert.ToString(Constant.SET_TOTAL_ENABLED))
                                 {
                                     getData = GetActualValue(strBuilder.ToString());
-                                    RTCDateTimeSettingsModel.TotalReset = (getData == "0" ? false : true);
+                                    RTCDateTimeSettingsModel.TotalReset = getData != "0";
                                     GetContractTotalEnabledComplete?.TrySetResult(true);
                                 }
                                 else if (address == Convert.ToString(Constant.SET_TIME_MINUTE_COUNTER))
@@ -878,7 +878,7 @@ namespace GalreVo.ViewModels
         async Task GetRTCDateYear()
         {
             GetRTCDateYearComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_DATE_YEAR_GET);
+            string command = Constant.COMMAND_DATE_YEAR_GET;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -886,14 +886,14 @@ namespace GalreVo.ViewModels
         async Task GetRTCDateMonth()
         {
             GetRTCDateMonthComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_DATE_MONTH_GET);
+            string command = Constant.COMMAND_DATE_MONTH_GET;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
         async Task GetRTCDateDay()
         {
             GetRTCDateDayComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_DATE_DAY_GET);
+            string command = Constant.COMMAND_DATE_DAY_GET;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -901,7 +901,7 @@ namespace GalreVo.ViewModels
         async Task GetRTCTimeSecond()
         {
             GetRTCTimeSecondComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_TIME_SECOND_GET);
+            string command = Constant.COMMAND_TIME_SECOND_GET;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -909,7 +909,7 @@ namespace GalreVo.ViewModels
         async Task GetRTCTimeMinute()
         {
             GetRTCTimeMinuteComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_TIME_MINUTE_GET);
+            string command = Constant.COMMAND_TIME_MINUTE_GET;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -917,7 +917,7 @@ namespace GalreVo.ViewModels
         async Task GetRTCTimeHour()
         {
             GetRTCTimeHourComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_TIME_HOUR_GET);
+            string command = Constant.COMMAND_TIME_HOUR_GET;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -925,7 +925,7 @@ namespace GalreVo.ViewModels
         async Task GetContractTotalEnabled()
         {
             GetContractTotalEnabledComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_CONTRACT_TOTAL_ENABLED_GET);
+            string command = Constant.COMMAND_CONTRACT_TOTAL_ENABLED_GET;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -933,7 +933,7 @@ namespace GalreVo.ViewModels
         async Task GetContractTimeMinute()
         {
             GetContractTimeMinuteComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_CONTRACT_TIME_MINUTE_GET);
+            string command = Constant.COMMAND_CONTRACT_TIME_MINUTE_GET;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -941,7 +941,7 @@ namespace GalreVo.ViewModels
         async Task GetContractTimeHour()
         {
             GetContractTimeHourComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_CONTRACT_TIME_HOUR_GET);
+            string command = Constant.COMMAND_CONTRACT_TIME_HOUR_GET;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -949,7 +949,7 @@ namespace GalreVo.ViewModels
         async Task GetCurrentYear()
         {
             GetCurrentYearComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_CURRENT_DATE_YEAR);
+            string command = Constant.COMMAND_CURRENT_DATE_YEAR;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -957,14 +957,14 @@ namespace GalreVo.ViewModels
         async Task GetCurrentMonth()
         {
             GetCurrentMonthComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_CURRENT_DATE_MONTH);
+            string command = Constant.COMMAND_CURRENT_DATE_MONTH;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
         async Task GetCurrentDay()
         {
             GetCurrentDayComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_CURRENT_DATE_DAY);
+            string command = Constant.COMMAND_CURRENT_DATE_DAY;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -972,7 +972,7 @@ namespace GalreVo.ViewModels
         async Task GetCurrentHour()
         {
             GetCurrentHourComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_CURRENT_TIME_HOUR);
+            string command = Constant.COMMAND_CURRENT_TIME_HOUR;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -980,7 +980,7 @@ namespace GalreVo.ViewModels
         async Task GetCurrentMinute()
         {
             GetCurrentMinuteComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_CURRENT_TIME_MINUTE);
+            string command = Constant.COMMAND_CURRENT_TIME_MINUTE;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
@@ -988,7 +988,7 @@ namespace GalreVo.ViewModels
         async Task GetCurrentSecond()
         {
             GetCurrentSecondComplete = new TaskCompletionSource<bool>();
-            string command = string.Format(Constant.COMMAND_CURRENT_TIME_SECOND);
+            string command = Constant.COMMAND_CURRENT_TIME_SECOND;
             var commandArr = Encoding.UTF8.GetBytes(command);
             await CharacteristicRX.Write(commandArr);
         }
